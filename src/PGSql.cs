@@ -109,10 +109,10 @@ namespace PGSql
     static private unsafe extern int PQresultStatus(void *pgres);
 
     [DllImport("libpq")]
-    static private unsafe extern SByte* PQescapeBytea(byte* data, int from_length, int *to_length);
+    static private unsafe extern SByte* PQescapeBytea(byte* data, nuint from_length, nuint *to_length);
 
     [DllImport("libpq")]
-    static private unsafe extern byte* PQunescapeBytea(byte* from, int *to_length);
+    static private unsafe extern byte* PQunescapeBytea(byte* from, nuint *to_length);
 
     [DllImport("libpq")]
     static private unsafe extern void PQfreemem(void *ptr);
@@ -262,6 +262,18 @@ namespace PGSql
         res[i] = data[i];
       }
       return res;
+    }
+
+    static unsafe public string EscapeByteAString(byte[] data)
+    {
+      nuint len;
+      fixed (byte *dataC = &data[0])
+      {
+        SByte *escaped = PQescapeBytea(dataC, (nuint)data.Length, &len);
+        string res = new String(escaped);
+        PQfreemem(escaped);
+        return res;
+      }
     }
 
     static unsafe public bool IsDBNull(void *result, int row, int field)
