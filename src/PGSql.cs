@@ -191,7 +191,7 @@ namespace PGSql
       fixed (byte *commandC = &commandB[0])
       {
         if (reader) {
-          res = PQexecParams(conn, commandC, 0, null, null, null, null, 1);
+          res = PQexecParams(conn, commandC, 0, null, null, null, null, 0);
         } else {
           res = PQexec(conn, commandC);
         }
@@ -232,35 +232,13 @@ namespace PGSql
 
     static unsafe public object GetValue(void *result, int row, int field)
     {
-      int len = PQgetlength(result, row, field);
-      var value = PQgetvalue(result, row, field);
-      int dstOffset = 0, srcOffset = 0;
-      var data = new byte[1048576];
-      while ((srcOffset+1) < len) {
-        var b = value[srcOffset];
-        ++srcOffset;
-        if (b == '\\') {
-          b = value[srcOffset];
-          ++srcOffset;
-          if (b == '\\') {
-            data[dstOffset] = (byte)'\\';
-          } else {
-            data[dstOffset] = (byte)(b+(byte)(value[srcOffset]-(byte)'0'));
-            ++srcOffset;
-            data[dstOffset] += (byte)(8*(byte)(value[srcOffset]-(byte)'0'));
-            ++srcOffset;
-            data[dstOffset] += (byte)(64*(byte)(value[srcOffset]-(byte)'0'));
-            ++srcOffset;
-          }
-        } else {
-          data[dstOffset] = b;
-        }
-        ++dstOffset;
-      }
-      var res = new byte[dstOffset];
-      for (int i = 0; i < dstOffset; ++i) {
+      nuint len;
+      byte *data = PQunescapeBytea(PQgetvalue(result, row, field), &len);
+      var res = new byte[(int)len];
+      for (int i = 0; i < res.Length; ++i) {
         res[i] = data[i];
       }
+      PQfreemem(data);
       return res;
     }
 
