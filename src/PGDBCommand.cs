@@ -6,7 +6,7 @@ namespace PGSql
   public class PGDBCommand : IDbCommand
   {
     PGDBConn _dbConn;
-    CommandType _commandType;
+    CommandType _commandType = CommandType.Text;
     string _commandText;
 
     public PGDBCommand()
