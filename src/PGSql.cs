@@ -165,12 +165,9 @@ namespace PGSql
         return conn;
       } else {
         SByte *errCh = PQerrorMessage(conn);
+        string message = (errCh != null) ? new String(errCh) : "Unknown Error";
         PQfinish(conn);
-        if (errCh != null) {
-          throw new DataException(new String(errCh));
-        } else {
-          throw new DataException("Unknown Error");
-        }
+        throw new DataException(message);
       }
     }
 
