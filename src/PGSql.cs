@@ -180,9 +180,9 @@ namespace PGSql
 
     static unsafe public void* Exec(void *conn, string command, bool reader)
     {
-      var commandB = new byte[Encoding.ASCII.GetByteCount(command)+1];
+      var commandB = new byte[Encoding.UTF8.GetByteCount(command)+1];
       commandB[commandB.Length-1] = (byte)0;
-      Encoding.ASCII.GetBytes(command, 0, command.Length, commandB, 0);
+      Encoding.UTF8.GetBytes(command, 0, command.Length, commandB, 0);
 
       void *res;
       fixed (byte *commandC = &commandB[0])
@@ -216,7 +216,7 @@ namespace PGSql
         for (int i = 0; i < length; i++) {
           buffer[i] = value[i];
         }
-        return new string(Encoding.ASCII.GetChars(buffer));
+        return new string(Encoding.UTF8.GetChars(buffer));
       }
     }
 

@@ -134,10 +134,10 @@ namespace PGSql.Tests
     {
       using (var conn = Open()) {
         Text(conn, "create function pg_temp.echo(n text, a timestamp, g bytea) returns table (name text, at text, hex text) language sql as $$select n, a::text, encode(g, 'hex')$$").ExecuteNonQuery();
-        var cmd = Call(conn, "pg_temp.echo", "n", DbType.String, @"\'; \\''", "a", DbType.DateTime, At, "g", DbType.Guid, new Guid(GuidBytes));
+        var cmd = Call(conn, "pg_temp.echo", "n", DbType.String, @"\'; \\'' café", "a", DbType.DateTime, At, "g", DbType.Guid, new Guid(GuidBytes));
         using (var reader = cmd.ExecuteReader()) {
           Assert.True(reader.Read());
-          Assert.Equal(@"\'; \\''", reader.GetString(0));
+          Assert.Equal(@"\'; \\'' café", reader.GetString(0));
           Assert.Equal("2026-12-13 10:48:22", reader.GetString(1));
           Assert.Equal("5c0302010027807fff41424344454647", reader.GetString(2));
           Assert.False(reader.Read());
