@@ -13,6 +13,9 @@ namespace PGSql
 
     public override string ToString()
     {
+      if (_value == null || _value == DBNull.Value) {
+        return "NULL";
+      }
       switch (_type) {
       case DbType.DateTime:
         return "'"+((DateTime)_value).ToString("yyyy-MM-dd HH:mm:ss")+"'";

@@ -142,6 +142,10 @@ namespace PGSql.Tests
           Assert.Equal("5c0302010027807fff41424344454647", reader.GetString(2));
           Assert.False(reader.Read());
         }
+        using (var reader = Call(conn, "pg_temp.echo", "n", DbType.String, null, "a", DbType.DateTime, DBNull.Value, "g", DbType.Guid, null).ExecuteReader()) {
+          Assert.True(reader.Read());
+          Assert.True(reader.IsDBNull(0) && reader.IsDBNull(1) && reader.IsDBNull(2));
+        }
 
         var parameters = cmd.Parameters;
         Assert.True(parameters.Contains("a"));
