@@ -14,7 +14,7 @@ namespace PGSql
       }
       switch (_isolationLevel) {
       case IsolationLevel.Serializable:
-        PGSql.Exec(_connection.DBConn, "BEGIN ISOLATION LEVEL SERIALIZABLE", false);
+        PGSql.ClearResult(PGSql.Exec(_connection.DBConn, "BEGIN ISOLATION LEVEL SERIALIZABLE", false));
         break;
       default:
         throw new NotImplementedException();
@@ -26,7 +26,7 @@ namespace PGSql
       if (_connection.State != ConnectionState.Open) {
         throw new DataException("Not Connected");
       }
-      PGSql.Exec(_connection.DBConn, "ROLLBACK", false);
+      PGSql.ClearResult(PGSql.Exec(_connection.DBConn, "ROLLBACK", false));
       _disposed = true;
     }
 
@@ -35,7 +35,7 @@ namespace PGSql
       if (_connection.State != ConnectionState.Open) {
         throw new DataException("Not Connected");
       }
-      PGSql.Exec(_connection.DBConn, "COMMIT", false);
+      PGSql.ClearResult(PGSql.Exec(_connection.DBConn, "COMMIT", false));
       _disposed = true;
     }
 
