@@ -115,6 +115,9 @@ namespace PGSql
     public long GetBytes(int i, long fieldOffset, byte[] buffer, int bufferoffset, int length)
     {
       var data = (byte[])GetValue(i);
+      if (buffer == null) {
+        return data.Length;
+      }
       if (fieldOffset >= data.Length || buffer.Length <= bufferoffset) {
         return 0;
       }
