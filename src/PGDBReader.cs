@@ -31,11 +31,7 @@ namespace PGSql
 
     public bool NextResult()
     {
-      if (_rowIndex+1 >= _numRows) {
-        return false;
-      }
-      ++_rowIndex;
-      return true;
+      return false;
     }
 
     unsafe public void Close()
@@ -46,7 +42,11 @@ namespace PGSql
 
     public bool Read()
     {
-      return NextResult();
+      if (_rowIndex+1 >= _numRows) {
+        return false;
+      }
+      ++_rowIndex;
+      return true;
     }
 
     public int Depth
