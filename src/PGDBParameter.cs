@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 
 namespace PGSql
 {
@@ -18,7 +19,7 @@ namespace PGSql
       }
       switch (_type) {
       case DbType.DateTime:
-        return "'"+((DateTime)_value).ToString("yyyy-MM-dd HH:mm:ss")+"'";
+        return "'"+((DateTime)_value).ToString("yyyy-MM-dd HH:mm:ss.ffffff", CultureInfo.InvariantCulture)+"'";
       case DbType.Guid:
         return "cast ('"+PGSql.EscapeByteAString(((Guid)_value).ToByteArray())+"' as bytea)";
       case DbType.String:

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -268,7 +269,7 @@ namespace PGSql
     {
       int len = PQgetlength(result, row, field);
       string str = GetString(PQgetvalue(result, row, field), len);
-      return DateTime.Parse(str);
+      return DateTime.Parse(str, CultureInfo.InvariantCulture);
     }
 
     static unsafe public short GetInt16(void *result, int row, int field)
