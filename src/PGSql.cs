@@ -161,8 +161,8 @@ namespace PGSql
           }
         }
       }
-      int statusCode = PQstatus(conn);
-      if (statusCode == 0) {
+      var status = (ConnectionStatus)PQstatus(conn);
+      if (status == ConnectionStatus.CONNECTION_OK) {
         return conn;
       } else {
         SByte *errCh = PQerrorMessage(conn);
