@@ -182,7 +182,7 @@ namespace PGSql
     static unsafe public void* Exec(void *conn, string command, bool reader)
     {
       var commandB = new byte[Encoding.UTF8.GetByteCount(command)+1];
-      commandB[commandB.Length-1] = (byte)0;
+      commandB[commandB.Length-1] = 0;
       Encoding.UTF8.GetBytes(command, 0, command.Length, commandB, 0);
 
       void *res;
@@ -295,7 +295,7 @@ namespace PGSql
     {
       var affectedCh = PQcmdTuples(result);
       int i;
-      for (i = 0; affectedCh[i] != (byte)0; ++i);
+      for (i = 0; affectedCh[i] != 0; ++i);
       if (i == 0) {
         return 0;
       }
