@@ -259,10 +259,9 @@ namespace PGSql
 
     static unsafe public string GetString(void *result, int row, int field)
     {
-      var blah = PQgetvalue(result, row, field);
+      var value = PQgetvalue(result, row, field);
       int len = PQgetlength(result, row, field);
-      string resStr = GetString(blah, len);
-      return resStr;
+      return GetString(value, len);
     }
 
     static unsafe public DateTime GetDateTime(void *result, int row, int field)
